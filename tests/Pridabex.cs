@@ -2,19 +2,35 @@ using System.Diagnostics;
 
 namespace PRIDABEX.Tests;
 
-// Starts the program under mono, as a user does, with its own standard input.
-public static class Pridabex
+// A temporary USB_KEYS folder of key images, in which the program is started under mono, as a user starts it,
+// with its own standard input.
+public sealed class UsbKeys : IDisposable
 {
     static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../src/bin/Debug/net48/PRIDABEX.exe"));
 
-    public static (int Code, string Output) Run(string args, string input = "")
+    public string Folder { get; } = Directory.CreateTempSubdirectory("pridabex").FullName;
+
+    // A sparse image attached as drive letter:
+    public string Attach(char letter, long size)
+    {
+        string image = Path.Combine(Folder, letter + ".img");
+        using (var file = File.Create(image))
+        {
+            file.SetLength(size);
+        }
+        return image;
+    }
+
+    public (int Code, string Output) Run(string args, string input = "")
     {
         var start = new ProcessStartInfo("mono", $"\"{Exe}\" {args}")
         {
+            WorkingDirectory = Folder,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
+        start.Environment["USB_KEYS"] = Folder;
         using var process = Process.Start(start)!;
         process.StandardInput.Write(input);
         process.StandardInput.Close();
@@ -23,4 +39,6 @@ public static class Pridabex
         process.WaitForExit();
         return (process.ExitCode, output + error.Result);
     }
+
+    public void Dispose() => Directory.Delete(Folder, true);
 }
