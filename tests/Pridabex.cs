@@ -21,6 +21,17 @@ public sealed class UsbKeys : IDisposable
         return image;
     }
 
+    public static byte[] ReadBytes(string image, long offset, int count)
+    {
+        byte[] bytes = new byte[count];
+        using (var file = File.OpenRead(image))
+        {
+            file.Position = offset;
+            file.ReadExactly(bytes);
+        }
+        return bytes;
+    }
+
     public (int Code, string Output) Run(string args, string input = "")
     {
         var start = new ProcessStartInfo("mono", $"\"{Exe}\" {args}")
