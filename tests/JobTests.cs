@@ -45,6 +45,7 @@ public class JobTests
 
         Assert.Contains("Invalid drive letter specified: \"Q\"", output);
         Assert.Equal(1, code);
+        Assert.Equal(1, keys.Run("-Y", "Q\n").Code);
     }
 
     [Fact]
