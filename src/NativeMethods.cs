@@ -37,9 +37,7 @@ namespace PRIDABEX
         // The MEDIA_TYPE values of winioctl.h
         public enum FMIFS_MEDIA_FLAG : int
         {
-            Unknown = 0,
-            RemovableMedia = 11,
-            FixedMedia = 12
+            RemovableMedia = 11
         }
 
         public enum CALLBACKCOMMAND : int

@@ -83,7 +83,7 @@ void FormatEx(const uint16_t *driveRoot, int mediaFlag, const uint16_t *format, 
     name[length] = 0;
 
     callback(PROGRESS, 0, &info);
-    formatted = count > 0 && clusterSize >= 512 && run_mkfs(path, lba, count, clusterSize, name);
+    formatted = count > 0 && run_mkfs(path, lba, count, clusterSize, name);
     if (formatted)
     {
         info = 100;
