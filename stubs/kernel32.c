@@ -110,7 +110,7 @@ int DeviceIoControl(intptr_t device, uint32_t code, void *inBuffer, uint32_t inS
     int index = handle_index(device);
     struct stat image;
     *bytesReturned = 0;
-    if (index < 0 || fstat(handles[index].fd, &image) < 0)
+    if (index < 0)
         return 0;
 
     switch (code)
@@ -124,10 +124,12 @@ int DeviceIoControl(intptr_t device, uint32_t code, void *inBuffer, uint32_t inS
     {
         /* DISK_GEOMETRY_EX as Windows fills it for a USB key */
         uint8_t *geometry = outBuffer;
-        int64_t cylinders = image.st_size / (255 * 63 * 512), size = image.st_size;
+        int64_t cylinders, size;
         uint32_t mediaType = 11, tracks = 255, sectors = 63, bytesPerSector = 512; /* RemovableMedia */
-        if (outSize < 32)
+        if (outSize < 32 || fstat(handles[index].fd, &image) < 0)
             return 0;
+        size = image.st_size;
+        cylinders = size / (255 * 63 * 512);
         memcpy(geometry, &cylinders, 8);
         memcpy(geometry + 8, &mediaType, 4);
         memcpy(geometry + 12, &tracks, 4);
