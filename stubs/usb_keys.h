@@ -10,7 +10,7 @@
 static int key_image(char letter, char *path, size_t size)
 {
     const char *folder = getenv("USB_KEYS");
-    if (folder == NULL || letter < 'D' || letter > 'L')
+    if (folder == NULL || letter < 'D' || letter > 'Z')
         return 0;
     snprintf(path, size, "%s/%c.img", folder, letter);
     return 1;

@@ -1,6 +1,6 @@
 // Stand-in for WMI (System.Management) off Windows, where WMI does not exist. It answers the classes that
 // PRIDABEX asks for from the USB keys of the folder named by the environment variable USB_KEYS: each file X.img
-// in it (X from D to L) is a USB key attached as drive X:, on physical disk N = X - 'C', as big as the file.
+// in it (X from D to Z) is a USB key attached as drive X:, on physical disk N = X - 'C', as big as the file.
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +22,7 @@ namespace System.Management
             List<ManagementObject> instances = new List<ManagementObject>();
             string folder = Environment.GetEnvironmentVariable("USB_KEYS");
 
-            for (char letter = 'D'; letter <= 'L' && !string.IsNullOrEmpty(folder); letter++)
+            for (char letter = 'D'; letter <= 'Z' && !string.IsNullOrEmpty(folder); letter++)
             {
                 string image = Path.Combine(folder, letter + ".img");
                 if (!File.Exists(image))
