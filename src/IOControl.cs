@@ -125,7 +125,7 @@ namespace PRIDABEX
                     if (disk["Dependent"].ToString().ToLower().Contains(driveLetter.ToLower()))
                     {
                         string PhysicalToParition = disk["Antecedent"].ToString();
-                        drivePath = string.Format("\\\\.\\PHYSICALDRIVE{0}", PhysicalToParition.Substring(PhysicalToParition.IndexOf("#") + 1, 1));
+                        drivePath = string.Format("\\\\.\\PHYSICALDRIVE{0}", PhysicalToParition.Split('#', ',')[1]);
                         break;
                     }
                 }

@@ -52,9 +52,12 @@ public class JobTests
     public void FormatWritesTheMbrAndTheFreeDosBootRecords()
     {
         using var keys = new UsbKeys();
-        string image = keys.Attach('E', 2 * GB);
+        string other = keys.Attach('D', 2 * GB);
+        string image = keys.Attach('M', 2 * GB); // physical disk 10
 
-        Assert.Equal(0, keys.Run("E -Y -V:TOOLS").Code);
+        Assert.Equal(0, keys.Run("M -Y -V:TOOLS").Code);
+
+        Assert.Equal(new byte[512], UsbKeys.ReadBytes(other, 0, 512));
 
         byte[] mbr = UsbKeys.ReadBytes(image, 0, 512);
         Assert.Equal(0x80, mbr[0x1BE]);
@@ -68,7 +71,7 @@ public class JobTests
         Assert.StartsWith("FAT32   ", Encoding.Latin1.GetString(boot, 0x52, 0x1FE - 0x52));
         Assert.Contains("FreeDOS boot record: cannot load KERNEL.SYS", Encoding.Latin1.GetString(boot));
         Assert.Equal(boot, UsbKeys.ReadBytes(image, Volume + 6 * 512, 512));
-        Assert.Contains("\tE:\t\t\tTOOLS\n", keys.Run("").Output);
+        Assert.Contains("\tM:\t\t\tTOOLS\n", keys.Run("").Output);
     }
 
     [Fact]
