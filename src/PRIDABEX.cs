@@ -652,7 +652,10 @@ namespace PRIDABEX
                     string temppath = Path.Combine(destDirName, subdir.Name);
 
                     // Copy the subdirectories.
-                    DirectoryCopy(subdir.FullName, temppath, copySubDirs);
+                    if (DirectoryCopy(subdir.FullName, temppath, copySubDirs) != ReturnCodes.PASSED)
+                    {
+                        return ReturnCodes.FILE_COPY_FAILED;
+                    }
                 }
             }
             return ReturnCodes.PASSED;

@@ -116,5 +116,10 @@ public class JobTests
         Assert.Equal("a", File.ReadAllText(Path.Combine(copy, "a.txt")));
         Assert.Equal("b", File.ReadAllText(Path.Combine(copy, "b.txt")));
         Assert.Equal("c", File.ReadAllText(Path.Combine(copy, "sub/c.txt")));
+
+        // A copy that fails in a subfolder (sub/c.txt is already on the key) fails the job
+        File.Delete(Path.Combine(copy, "a.txt"));
+        File.Delete(Path.Combine(copy, "b.txt"));
+        Assert.Equal(3, keys.Run("E -Y -VI").Code);
     }
 }
