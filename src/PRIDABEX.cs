@@ -435,6 +435,7 @@ namespace PRIDABEX
                     throw new Exception("Unable to safely use USB key. Please ensure no other applications are using this USB key and try again.");
                 }
                 NativeMethods.CloseHandle(vhandle.DangerousGetHandle());
+                vhandle.SetHandleAsInvalid();
                 vhandle.DangerousRelease();
 
                 lowLocked = false;
@@ -518,6 +519,7 @@ namespace PRIDABEX
 
                     IOControl.unlockDrive(lhandle.DangerousGetHandle());
                     NativeMethods.CloseHandle(lhandle.DangerousGetHandle());
+                    lhandle.SetHandleAsInvalid();
                     lhandle.DangerousRelease();
                     lowLocked = false;
                 }
@@ -534,6 +536,7 @@ namespace PRIDABEX
                     }
                     IOControl.unlockDrive(shandle.DangerousGetHandle());
                     NativeMethods.CloseHandle(shandle.DangerousGetHandle());
+                    shandle.SetHandleAsInvalid();
                     shandle.DangerousRelease();
                     phyLocked = false;
                 }
