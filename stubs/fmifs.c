@@ -10,6 +10,7 @@
 #define DONE 11
 #define CLUSTERSIZETOOSMALL 16
 #define FAT32_MAX_CLUSTERS 0x0FFFFFF5
+#define FAT32_MIN_CLUSTERS 65525 /* fewer is no FAT32: Windows refuses it, mkfs.fat only warns */
 
 typedef unsigned char (*PFMIFSCALLBACK)(int command, uint32_t subAction, void *actionInfo);
 
@@ -83,7 +84,8 @@ void FormatEx(const uint16_t *driveRoot, int mediaFlag, const uint16_t *format, 
     name[length] = 0;
 
     callback(PROGRESS, 0, &info);
-    formatted = count > 0 && run_mkfs(path, lba, count, clusterSize, name);
+    formatted = clusterSize >= 512 && count / (clusterSize / 512) >= FAT32_MIN_CLUSTERS &&
+                run_mkfs(path, lba, count, clusterSize, name);
     if (formatted)
     {
         info = 100;
