@@ -503,6 +503,10 @@ namespace PRIDABEX
                     Console.WriteLine("\n\nError: Cluster size too small. Ensure USB key is greater than 1GB in size, or if you have specified a custom cluster size, that it is a supported size.");
                     throw new Exception("Cluster size too small for formatting."); 
                 case NativeMethods.CALLBACKCOMMAND.DONE:
+                    if ((byte)action == 0)
+                    {
+                        throw new Exception("Formatting failed.");
+                    }
                     Console.WriteLine("Formatting complete.");
                     break;
                 case NativeMethods.CALLBACKCOMMAND.STRUCTUREPROGRESS:

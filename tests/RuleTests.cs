@@ -41,6 +41,18 @@ public class RuleTests
     }
 
     [Fact]
+    public void FormatThatFailsFailsTheJob()
+    {
+        using var keys = new UsbKeys();
+        keys.Attach('E', GB);
+
+        var (code, output) = keys.Run("E -Y -A:32K"); // under 65525 clusters: no FAT32
+
+        Assert.Equal(2, code);
+        Assert.DoesNotContain("Format completed successfully.", output);
+    }
+
+    [Fact]
     public void LabelLosesTheCharactersParseLabelDropsAndIsCutTo11()
     {
         using var keys = new UsbKeys();
