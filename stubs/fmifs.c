@@ -55,7 +55,7 @@ void FormatEx(const uint16_t *driveRoot, int mediaFlag, const uint16_t *format, 
               unsigned char quickFormat, uint32_t clusterSize, PFMIFSCALLBACK callback)
 {
     char path[4096], name[12];
-    uint32_t lba = 0, count = 0, info = 0;
+    uint32_t lba = 0, count = 0, info = 0, clusters;
     int fd, length = 0, formatted;
 
     if (!equals(format, "FAT32"))
@@ -69,8 +69,9 @@ void FormatEx(const uint16_t *driveRoot, int mediaFlag, const uint16_t *format, 
         first_partition(fd, &lba, &count);
         close(fd);
     }
+    clusters = clusterSize >= 512 ? count / (clusterSize / 512) : 0;
 
-    if (clusterSize >= 512 && count / (clusterSize / 512) > FAT32_MAX_CLUSTERS)
+    if (clusters > FAT32_MAX_CLUSTERS)
     {
         callback(CLUSTERSIZETOOSMALL, 0, &info);
         return;
@@ -84,8 +85,7 @@ void FormatEx(const uint16_t *driveRoot, int mediaFlag, const uint16_t *format, 
     name[length] = 0;
 
     callback(PROGRESS, 0, &info);
-    formatted = clusterSize >= 512 && count / (clusterSize / 512) >= FAT32_MIN_CLUSTERS &&
-                run_mkfs(path, lba, count, clusterSize, name);
+    formatted = clusters >= FAT32_MIN_CLUSTERS && run_mkfs(path, lba, count, clusterSize, name);
     if (formatted)
     {
         info = 100;
