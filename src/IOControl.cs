@@ -436,7 +436,7 @@ namespace PRIDABEX
             driveLayoutInfo.PartitionEntry = new NativeMethods.PARTITION_INFORMATION_EX[4];
             driveLayoutInfo.PartitionEntry[0] = new NativeMethods.PARTITION_INFORMATION_EX();
             driveLayoutInfo.PartitionEntry[0].PartitionStyle = NativeMethods.PARTITION_STYLE.PARTITION_STYLE_MBR;
-            driveLayoutInfo.PartitionEntry[0].StartingOffset = (long)mediaInfo.bytesPerSector * (long)(mediaInfo.sectorsPerTrack);
+            driveLayoutInfo.PartitionEntry[0].StartingOffset = (long)mediaInfo.bytesPerSector * mediaInfo.sectorsPerTrack;
             driveLayoutInfo.PartitionEntry[0].PartitionLength = mediaInfo.driveTotalSize - driveLayoutInfo.PartitionEntry[0].StartingOffset;
             driveLayoutInfo.PartitionEntry[0].PartitionNumber = 1;
             driveLayoutInfo.PartitionEntry[0].RewritePartition = true;
@@ -493,7 +493,7 @@ namespace PRIDABEX
             switch (callbackCommand)
             {
                 case NativeMethods.CALLBACKCOMMAND.PROGRESS:
-                    Console.WriteLine("Current Formatting Progress: {0}%", Convert.ToString(action));
+                    Console.WriteLine("Current Formatting Progress: {0}%", action);
                     break;
                 case NativeMethods.CALLBACKCOMMAND.DONEWITHSTRUCTURE:
                     Console.WriteLine("Done Formatting Structure");
@@ -510,8 +510,8 @@ namespace PRIDABEX
                     Console.WriteLine("Formatting complete.");
                     break;
                 case NativeMethods.CALLBACKCOMMAND.STRUCTUREPROGRESS:
-                    int percentComplete = Convert.ToInt32(100 / maxFat32Steps);
-                    string structureProgress = Convert.ToString(percentComplete * (++stepNumber));
+                    int percentComplete = 100 / maxFat32Steps;
+                    int structureProgress = percentComplete * (++stepNumber);
                     Console.WriteLine("Current Formatting Progress: {0}%", structureProgress);
                     break;
                 case NativeMethods.CALLBACKCOMMAND.FSNOTSUPPORTED:

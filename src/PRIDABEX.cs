@@ -49,7 +49,7 @@ namespace PRIDABEX
             Console.WriteLine("\nZeta USB Key Format Utility, Version {0}", progVersion);
             Console.WriteLine(copyrightString);
 
-            if (args.Count<string>() < 1)
+            if (args.Length < 1)
             {
                 printAttachedDevices();
 
@@ -69,7 +69,7 @@ namespace PRIDABEX
                 {
                     if (args[i].ToUpper().Contains("-FDB") || args[i].ToUpper().Contains("-B"))
                     {
-                        if ((int)dosType != (int)IOControl.DosType.MSDos)
+                        if (dosType != IOControl.DosType.MSDos)
                         {
                             dosType = IOControl.DosType.FreeDOS;
                             makeBootable = true;
@@ -83,7 +83,7 @@ namespace PRIDABEX
                     }
                     else if (args[i].ToUpper().Contains("-MSB"))
                     {
-                        if ((int)dosType != (int)IOControl.DosType.FreeDOS)
+                        if (dosType != IOControl.DosType.FreeDOS)
                         {
                             dosType = IOControl.DosType.MSDos;
                             continue;
@@ -166,15 +166,15 @@ namespace PRIDABEX
                     }
                     else if (args[i].ToUpper().Contains("-A"))
                     {
-                        if (args[i].ToString().ToUpper().Contains("16K"))
+                        if (args[i].ToUpper().Contains("16K"))
                         {
                             clusterSize = 16384;
                         }
-                        else if (args[i].ToString().ToUpper().Contains("32K"))
+                        else if (args[i].ToUpper().Contains("32K"))
                         {
                             clusterSize = 32768;
                         }
-                        else if (args[i].ToString().Contains(":"))
+                        else if (args[i].Contains(":"))
                         {
                             clusterSize = uint.Parse(args[i].Substring(3));
                         }
@@ -207,13 +207,13 @@ namespace PRIDABEX
                                 return (int)ReturnCodes.NO_DRIVE_AVAILABLE;                        
                             }
 
-                            if (validateDriveLetter(args[i].ToString()))
+                            if (validateDriveLetter(args[i]))
                             {
-                                driveToFormat = args[i].ToString().ToUpper();
+                                driveToFormat = args[i].ToUpper();
                             }
                             else
                             {
-                                string driveInput = args[i].ToString();
+                                string driveInput = args[i];
                                 while (!validateDriveLetter(driveInput))
                                 {
                                     Console.WriteLine("\nInvalid drive letter specified: \"{0}\". Please enter a valid drive letter, or type \"exit\" to exit program.", driveInput);
