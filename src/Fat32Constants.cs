@@ -23,7 +23,7 @@ namespace PRIDABEX
         public static readonly byte[] Fat32_Signature_1FE = new byte[] { 0x55, 0xAA };
 
         // Where the backup boot sector (sector 6) starts
-        public const uint Fat32_PartitionInfoSecondEntry_0x0c00 = 0x0C00;
+        public const uint Fat32_BackupBootSector_0x0c00 = 0x0C00;
 
         // End of the FSInfo sector
         public static readonly byte[] Fat32_FreeDos_0x3f0 = new byte[] { 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0x00, 0x00, 0x55, 0xAA };

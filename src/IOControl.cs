@@ -623,41 +623,41 @@ namespace PRIDABEX
                 throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
             }
 
-            if (write_data(driveHandle, mediaInfo, 0x0, Fat32Constants.Fat32_0x0, Fat32Constants.Fat32_PartitionInfoSecondEntry_0x0c00) == -1)
+            if (write_data(driveHandle, mediaInfo, 0x0, Fat32Constants.Fat32_0x0, Fat32Constants.Fat32_BackupBootSector_0x0c00) == -1)
             {
                 throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
             }
 
-            if (write_data(driveHandle, mediaInfo, 0x47, Fat32Constants.Label_at_0x47, Fat32Constants.Fat32_PartitionInfoSecondEntry_0x0c00) == -1)
+            if (write_data(driveHandle, mediaInfo, 0x47, Fat32Constants.Label_at_0x47, Fat32Constants.Fat32_BackupBootSector_0x0c00) == -1)
             {
                 throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
             }
 
 			if (dosType == DosType.FreeDOS)
 			{
-		        if (write_data(driveHandle, mediaInfo, 0x52, Fat32Constants.Fat32_FreeDos_0x52, Fat32Constants.Fat32_PartitionInfoSecondEntry_0x0c00) == -1)
+		        if (write_data(driveHandle, mediaInfo, 0x52, Fat32Constants.Fat32_FreeDos_0x52, Fat32Constants.Fat32_BackupBootSector_0x0c00) == -1)
 				{
                     throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
 				}
 
-		        if (write_data(driveHandle, mediaInfo, 0x3f0, Fat32Constants.Fat32_FreeDos_0x3f0, Fat32Constants.Fat32_PartitionInfoSecondEntry_0x0c00) == -1)
+		        if (write_data(driveHandle, mediaInfo, 0x3f0, Fat32Constants.Fat32_FreeDos_0x3f0, Fat32Constants.Fat32_BackupBootSector_0x0c00) == -1)
 				{
                     throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
 				}
 			}
 			else
 			{
-	            if (write_data(driveHandle, mediaInfo, 0x52, Fat32Constants.Fat32_MSDos_0x52, Fat32Constants.Fat32_PartitionInfoSecondEntry_0x0c00) == -1)
+	            if (write_data(driveHandle, mediaInfo, 0x52, Fat32Constants.Fat32_MSDos_0x52, Fat32Constants.Fat32_BackupBootSector_0x0c00) == -1)
 				{
                     throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
 				}
 
-	            if (write_data(driveHandle, mediaInfo, 0x3f0, Fat32Constants.Fat32_MSDos_0x3f0, Fat32Constants.Fat32_PartitionInfoSecondEntry_0x0c00) == -1)
+	            if (write_data(driveHandle, mediaInfo, 0x3f0, Fat32Constants.Fat32_MSDos_0x3f0, Fat32Constants.Fat32_BackupBootSector_0x0c00) == -1)
 				{
                     throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
 				}
 			}
-            if (write_data(driveHandle, mediaInfo, 0x40, Fat32Constants.Fat32_Activate_0x40, Fat32Constants.Fat32_PartitionInfoSecondEntry_0x0c00) == -1)
+            if (write_data(driveHandle, mediaInfo, 0x40, Fat32Constants.Fat32_Activate_0x40, Fat32Constants.Fat32_BackupBootSector_0x0c00) == -1)
             {
                 throw new Exception("Could not write partition information to USB key.  Please ensure USB key is plugged in, working, and is not being accessed by another program.");                
             }

@@ -438,7 +438,7 @@ namespace PRIDABEX
                 vhandle.SetHandleAsInvalid();
                 vhandle.DangerousRelease();
 
-                lowLocked = false;
+                volLocked = false;
 
                 MediaInfo info = new MediaInfo();
 
@@ -568,18 +568,18 @@ namespace PRIDABEX
             //copy all DOS bootable resource files to USB key.
             foreach (string resourceName in resourceNames)
             {
-                string resourcename = string.Empty;
+                string fileName = string.Empty;
                 if (resourceName.Contains("Locale"))
                 {
-                    resourcename = resourceName.Replace("PRIDABEX.Resources.Locale.", "Locale\\");
+                    fileName = resourceName.Replace("PRIDABEX.Resources.Locale.", "Locale\\");
                 }
                 else
                 {
-                    resourcename = resourceName.Replace("PRIDABEX.Resources.", "");
+                    fileName = resourceName.Replace("PRIDABEX.Resources.", "");
                 }
 
                 System.IO.Stream input = assembly.GetManifestResourceStream(resourceName);
-                FileStream output = new FileStream(driveLetter + "\\" + resourcename, System.IO.FileMode.Create);
+                FileStream output = new FileStream(driveLetter + "\\" + fileName, System.IO.FileMode.Create);
                 BinaryReader reader = new BinaryReader(input);
                 BinaryWriter writer = new BinaryWriter(output);
 
