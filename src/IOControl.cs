@@ -510,9 +510,8 @@ namespace PRIDABEX
                     Console.WriteLine("Formatting complete.");
                     break;
                 case NativeMethods.CALLBACKCOMMAND.STRUCTUREPROGRESS:
-                    int percentComplete = 100 / maxFat32Steps;
-                    int structureProgress = percentComplete * (++stepNumber);
-                    Console.WriteLine("Current Formatting Progress: {0}%", structureProgress);
+                    int percentPerStep = 100 / maxFat32Steps;
+                    Console.WriteLine("Current Formatting Progress: {0}%", percentPerStep * (++stepNumber));
                     break;
                 case NativeMethods.CALLBACKCOMMAND.FSNOTSUPPORTED:
                     Console.WriteLine("\n\nError: File system not supported on USB Key. Please contact support.");
