@@ -430,7 +430,7 @@ namespace PRIDABEX
         internal static bool CreatePartition(IntPtr driveHandle, MediaInfo mediaInfo)
         {
             NativeMethods.DRIVE_LAYOUT_INFORMATION_EX driveLayoutInfo = new NativeMethods.DRIVE_LAYOUT_INFORMATION_EX();
-            driveLayoutInfo.PartitionStyle = 0; //Master Boot Record (MBR) format
+            driveLayoutInfo.PartitionStyle = NativeMethods.PARTITION_STYLE.PARTITION_STYLE_MBR;
             driveLayoutInfo.PartitionCount = 4;
             driveLayoutInfo.DriveLayoutInformation.Mbr.Signature = (int)DateTime.Now.Ticks;
             driveLayoutInfo.PartitionEntry = new NativeMethods.PARTITION_INFORMATION_EX[4];

@@ -84,7 +84,7 @@ namespace PRIDABEX
         [StructLayout(LayoutKind.Sequential)]
         public struct DRIVE_LAYOUT_INFORMATION_EX
         {
-            public int PartitionStyle;
+            public PARTITION_STYLE PartitionStyle;
             public int PartitionCount;
             public DRIVE_LAYOUT_INFORMATION_UNION DriveLayoutInformation;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
